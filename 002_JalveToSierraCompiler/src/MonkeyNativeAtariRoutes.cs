@@ -1,0 +1,52 @@
+namespace JalveTo.SierraCompiler;
+
+using System.Text.Json;
+
+internal static class MonkeyNativeAtariRoutes
+{
+    internal const string Target = "monkey-native-atari";
+    internal const string Requirements = "Requires 128KB Atari XL/XE RAM and a 4MB Type 63 cartridge. Supports joystick on port 1 and ST mouse on port 2. Saves use a separate writable ATR disk.";
+    /// <summary>
+    /// Only a literal JSON true counts; a missing key, a string "true" or a 1 all give false.
+    /// </summary>
+    static bool Yes(JsonElement value, string key) => value.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.True;
+    /// <summary>
+    /// Only a literal JSON false counts, so a missing key is neither Yes nor No.
+    /// </summary>
+    static bool No(JsonElement value, string key) => value.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.False;
+    /// <summary>
+    /// Accepts only 64 lowercase hex digits, the form Hash produces; uppercase digits fail.
+    /// </summary>
+    static bool ValidHash(string? value) => value is { Length: 64 } && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+    static string Hash(byte[] bytes) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
+    /// <summary>
+    /// Returns true only when every file under folder, as a slash-joined path relative to the root,
+    /// is in declared. Any undeclared file or any reparse point fails the whole walk, and an empty
+    /// folder passes.
+    /// </summary>
+    static bool Walk(string folder, string prefix, HashSet<string> declared)
+    {
+        foreach (var item in new DirectoryInfo(folder).EnumerateFileSystemInfos())
+        {
+            // Refuses links and junctions instead of following them out of the folder.
+            if ((item.Attributes & FileAttributes.ReparsePoint) != 0)
+            {
+                return false;
+            }
+            var relative = prefix + item.Name;
+            if (item is DirectoryInfo directory)
+            {
+                if (!Walk(directory.FullName, relative + "/", declared))
+                {
+                    return false;
+                }
+                continue;
+            }
+            if (!declared.Contains(relative))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+}
