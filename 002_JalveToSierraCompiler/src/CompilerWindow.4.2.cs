@@ -25,108 +25,6 @@ namespace JalveTo.SierraCompiler;
 
 internal sealed partial class CompilerWindow : Window
 {
-    /// <summary>
-    /// This test checks that every include or remove click writes the preferences file at once for
-    /// that platform only. It also checks that an empty selection survives a reload and that no
-    /// engine work starts.
-    /// </summary>
-    private static void VerifyImmediateSelectionPersistence(
-        string temporary, string engineRoot, string original, Action<bool, string> check)
-    {
-        string path = Path.Combine(temporary, "selection-persistence.json");
-        var saved = new FrontendPreferences
-        {
-            System = "c64",
-            GuideDismissed = true,
-            AutoCheckUpdates = false
-        };
-        foreach (string target in new[] { "c64", "atari" })
-        {
-            // The same game is set up as verified and included on both platforms, so a change to
-            // one platform can be checked against the other.
-            RememberedRoute route = saved.Route(target, "kq1-64");
-            route.Source = route.VerifiedSource = original;
-            route.VerifiedProfile = "kq1-64";
-            // The fingerprint has 64 characters.
-            route.VerifiedFingerprint = new string('a', 64);
-            route.Included = true;
-        }
-        // MULE+ is included only on C64, so removing it plus kq1-64 leaves C64 with nothing
-        // selected.
-        saved.Route("c64", "muleplus").Included = true;
-        saved.Save(path);
-
-        var reloaded = FrontendPreferences.Load(path);
-        var window = new CompilerWindow(reloaded, new(engineRoot), path,
-            enableUpdates: true);
-        void Click(string game, bool included)
-        {
-            // Single throws unless exactly one card has this id, so a duplicate or missing game
-            // fails the test.
-            var card = window.shell.Snapshot.Games.Single(item => item.Id == game);
-            // The button label depends on the card's current state. Passing false targets the
-            // remove button of an included game, and true targets the include button.
-            string label = card.Title + (included ? ": include game" :
-                ": included; remove from selection");
-            window.shell.GetLogicalDescendants().OfType<Button>()
-                .Single(item => AutomationProperties.GetName(item) == label)
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        }
-
-        try
-        {
-            Click("kq1-64", false);
-            var afterC64 = FrontendPreferences.Load(path);
-            check(!afterC64.Route("c64", "kq1-64").Included &&
-                afterC64.Route("atari", "kq1-64").Included,
-                "removing Include saves immediately before close or preparation and keeps the other platform selected");
-            Click("muleplus", false);
-            var cleared = FrontendPreferences.Load(path);
-            check(!window.workflow.Offerings("c64").Any(game =>
-                cleared.Route("c64", game.Id).Included),
-                "clearing every C64 selection persists an intentionally empty selection before any job completes");
-
-            // The switch to the Atari must finish before the next click, because the clicks act on
-            // the active platform's cards.
-            window.HandleLibraryAction(new("target", "atari", false))
-                .GetAwaiter().GetResult();
-            Click("kq1-64", false);
-            var session = FrontendPreferences.Load(path);
-            check(!session.Route("atari", "kq1-64").Included &&
-                !session.Route("c64", "kq1-64").Included,
-                "independent platform exclusions are both saved before quitting");
-            // A second window built from the saved file shows whether an empty selection is
-            // restored as empty rather than refilled with defaults.
-            var reloadedWindow = new CompilerWindow(
-                FrontendPreferences.Load(path), new(engineRoot), path,
-                enableUpdates: true);
-            try
-            {
-                foreach (string targetId in new[] { "c64", "atari" })
-                {
-                    reloadedWindow.HandleLibraryAction(new("target", targetId, false))
-                        .GetAwaiter().GetResult();
-                    check(reloadedWindow.shell.Snapshot.Games.All(game => !game.Included),
-                        $"a fresh app window restores the empty {targetId} selection without reseeding games");
-                }
-            }
-            finally { reloadedWindow.Close(); }
-            window.HandleLibraryAction(new("target", "c64", false))
-                .GetAwaiter().GetResult();
-            Click("kq1-64", true);
-            var final = FrontendPreferences.Load(path);
-            check(final.Route("c64", "kq1-64").Included &&
-                !final.Route("atari", "kq1-64").Included,
-                "including again saves immediately without changing the other platform exclusion");
-            // The calls file does not exist and no operation is active, which shows that no engine
-            // was run during these steps.
-            check(!File.Exists(Path.Combine(engineRoot, "calls")) &&
-                window.active is null,
-                "selection persistence and app reload start no scanner, converter or preparation");
-        }
-        finally { window.Close(); }
-    }
-
     private async Task Prepare(CancellationToken token)
     {
         // Clearing the list first stops results from an earlier run from showing if this run fails
@@ -150,12 +48,6 @@ internal sealed partial class CompilerWindow : Window
         status = $"Prepared {completed.Count} output{(completed.Count == 1 ? "" : "s")}. Your originals are unchanged.";
     }
 
-    /// <summary>
-    /// A stored choice that is no longer offered falls back to the first entry, so choices must not
-    /// be empty.
-    /// </summary>
-    internal static ComboBox Choice(string[] choices, string selected) =>
-        new() { ItemsSource = choices, SelectedItem = choices.Contains(selected) ? selected : choices[0], MinWidth = 170 };
     internal static CheckBox Check(string label, bool value) =>
         new() { Content = label, IsChecked = value };
 
@@ -227,19 +119,6 @@ internal sealed partial class CompilerWindow : Window
         };
     }
 
-    private async Task CheckFilesAsync(string checkTarget, string checkGame, string checkKey, CancellationToken token)
-    {
-        try { await workflow.CheckFilesAsync(checkTarget, checkGame, token); fileChecks[checkKey] = (
-            "Files checked. This edition is ready to include.", false); }
-        catch (OperationCanceledException) {
-            // Cancellation is not marked as a failed check, and it is still rethrown so the caller
-            // stops.
-            fileChecks[checkKey] = ("File checking was cancelled. Your previous location is kept.", false);
-            throw; }
-        catch (Exception sourceError) { fileChecks[checkKey] = ("Could not check these files. " +
-            ReportError(sourceError) + " View log for the full details.", true); throw; }
-    }
-
     private void ShowBatchProgress(CancellationTokenSource? operation, SgcBatchProgress update)
     {
         // Updates from an operation that is no longer the active one are ignored, so a superseded
@@ -279,26 +158,13 @@ internal sealed partial class CompilerWindow : Window
             hires.IsChecked != true;
     }
 
-    private void DiscardPendingSource(string id)
-    {
-        workflow.CancelPendingSource(activeTarget!, id);
-        Publish();
-    }
-
-    private async Task<DesktopUpdateCandidate?> CheckUpdateAsync(CancellationToken token)
+    private async Task<FrontendUpdate?> CheckUpdateAsync(CancellationToken token)
     {
         // The preference decides whether preview releases count as updates.
-        DesktopUpdateCandidate? update = await updater.CheckAsync(preferences.IncludePreviewUpdates, token);
+        FrontendUpdate? update = await updater.CheckAsync(preferences.IncludePreviewUpdates, token);
         status = update is null ? "No newer official update is available." :
             "Sierra Game Compiler " + update.Version + " is available.";
         return update;
-    }
-
-    private async Task DownloadUpdateAsync(DesktopUpdateCandidate update, string path, CancellationToken token)
-    {
-        await updater.DownloadAsync(update, path,
-            new Progress<double>(fraction => { progress = fraction; Publish(); }), token);
-        status = "Verified update saved to " + path + ". Open it when you are ready.";
     }
 
     private static string PreviewOption(Dictionary<string, string> options, string flag, string fallback) =>

@@ -238,7 +238,7 @@ internal sealed partial class CompilerWindow : Window
     /// Whether preview builds count follows the saved preference. A null result means no newer
     /// update, and the status says so.
     /// </summary>
-    private async Task<DesktopUpdateCandidate?> UpdateAsync(CancellationToken token)
+    private async Task<FrontendUpdate?> UpdateAsync(CancellationToken token)
     {
         var update = await updater.CheckAsync(preferences.IncludePreviewUpdates, token);
         status = update is null ? "No newer official update is available." : "Sierra Game Compiler " + update.Version + " is available.";
@@ -248,7 +248,7 @@ internal sealed partial class CompilerWindow : Window
     /// Each download fraction updates the progress bar and republishes. The saved status is set
     /// only after DownloadAsync finishes without throwing.
     /// </summary>
-    private async Task DownloadUpdateAsync(DesktopUpdateCandidate update, string path, CancellationToken token)
+    private async Task DownloadUpdateAsync(FrontendUpdate update, string path, CancellationToken token)
     {
         await updater.DownloadAsync(update, path, new Progress<double>(fraction => { progress = fraction; Publish(); }), token);
         status = "Verified update saved to " + path + ". Open it when you are ready.";
