@@ -172,8 +172,7 @@ internal sealed partial class CompilerWindow : Window
             window.UpdateLayout();
             // Only visible buttons, combo boxes and text boxes with non-zero size are recorded, in
             // window coordinates. Values are rounded to two decimals, e.g. 12.3456 becomes
-            // 1234.56, then 1235, then 12.35. The enabled field is false only for a ComboBox that
-            // is both disabled and empty.
+            // 1234.56, then 1235, then 12.35. The enabled field is the control's own IsEnabled.
             var controls = window.GetVisualDescendants().OfType<Control>()
                 .Where(control => control.IsVisible && control.Bounds.Width > 0 && control.Bounds.Height > 0 &&
                     control is Button or ComboBox or TextBox)
@@ -186,7 +185,7 @@ internal sealed partial class CompilerWindow : Window
                     y = Math.Round(control.TranslatePoint(default, window)!.Value.Y * 100) / 100,
                     width = Math.Round(control.Bounds.Width * 100) / 100,
                     height = Math.Round(control.Bounds.Height * 100) / 100,
-                    enabled = control is not ComboBox { IsEnabled: false, Items.Count: 0 }
+                    enabled = control.IsEnabled
                 }).ToArray();
             // Check the exact three controls as one compact, left-safe toolbar.
             var toolbar = controls.Where(control => control.text is "Scan folder…" or "Check for updates" or "Help").ToArray();
@@ -234,13 +233,13 @@ internal sealed partial class CompilerWindow : Window
             if (Application.Current!.Name != "Sierra Game Compiler" || about?.Header?.ToString() != "About Sierra Game Compiler")
                 throw new InvalidOperationException("The native menu must identify Sierra Game Compiler and its own About command.");
             // Cards are the Border children of the WrapPanel named Game library that carry a Tag.
-            // Each Tag is then read as a LibraryCard.
+            // Each Tag is the card id, looked up in the shell's snapshot.
             var cards = window.GetVisualDescendants().OfType<WrapPanel>()
                 .Single(control => AutomationProperties.GetName(control) == "Game library").Children.OfType<Border>().Where(border => border.Tag is string).ToArray();
-            var cardValues = cards.Select(border => (LibraryCard)border.Tag!).ToArray();
+            var cardValues = cards.Select(border => window.shell.Snapshot.Games.Single(card => card.Id == (string)border.Tag!)).ToArray();
             var cardBounds = cards.Select(border => new
             {
-                id = ((LibraryCard)border.Tag!).Id,
+                id = (string)border.Tag!,
                 x = Math.Round(border.TranslatePoint(default, window)!.Value.X * 100) / 100,
                 y = Math.Round(border.TranslatePoint(default, window)!.Value.Y * 100) / 100,
                 width = Math.Round(border.Bounds.Width * 100) / 100,

@@ -174,7 +174,7 @@ internal sealed partial class CompilerWindow : Window
     /// This returns a value within minimum..maximum inclusive or throws. A missing flag uses the
     /// fallback.
     /// </summary>
-    private static int PreviewInteger(Dictionary<string, string> options, string flag,
+    private static int Option(Dictionary<string, string> options, string flag,
         int fallback, int minimum, int maximum)
     {
         // NumberStyles.None rejects signs, spaces and separators, so "-5", " 12" and "1,000" all

@@ -242,7 +242,7 @@ import fs from 'node:fs';import path from 'node:path';const mode=process.argv[2]
             Complete(window.HandleLibraryAction(new("support")));
             // SequenceEqual requires exactly one recorded link. A duplicate open or a wrong
             // address fails the check.
-            Check(supportLinks.SequenceEqual(["https://buymeacoffee.com/example-author"]) &&
+            Check(supportLinks.SequenceEqual(["https://buymeacoffee.com/sample-author"]) &&
                 !File.Exists(callsFile) && window.active is null,
                 "Buy Me a Coffee opens only the established support website without checking or preparing games");
             // The help window is built but never shown. Its logical tree is searched for the

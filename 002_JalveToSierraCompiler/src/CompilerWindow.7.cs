@@ -102,29 +102,7 @@ namespace JalveTo.SierraCompiler
                         var checkTarget=activeTarget;
                         var checkGame=action.GameId!;
                         var checkKey=FrontendPreferences.RouteKey(checkTarget,checkGame);
-                        await Operation("Checking the original edition…",async token=>
-                        {
-                            var check=await workflow.CheckRememberedSourceAsync(checkTarget,checkGame,token);
-                            // If the target changed while the check ran, the result is dropped
-                            // without touching progress or status.
-                            if(activeTarget!=checkTarget)
-                                return;
-                            sourceProgress.Remove(checkKey);
-                            // An unavailable source reports the check's own message. An available
-                            // one updates the status only when this game already has a checked
-                            // output, and then says whether conversion is needed.
-                            if(!check.Available)
-                                status=check.Message;
-                            else if(activeTarget==checkTarget&&workflow.CheckedOutputs(checkTarget).ContainsKey(checkGame))
-                                status=check.Ready?"Original edition available. No conversion is required.":"Original edition available.";
-                            // Looks up the game's non-pending entry only when the source is
-                            // available, and caches its cover if it has one. SingleOrDefault
-                            // throws if two non-pending entries share the id.
-                            var local=check.Available?workflow.Snapshot(checkTarget).Games.SingleOrDefault(candidate=>candidate.Id==checkGame&&!candidate.Pending):null;
-                            if(local?.Cover is {} cover)
-                                CacheCover(activeTarget,checkGame,cover);
-                            Activity(activity);
-                        },false);
+                        await Operation("Checking the original edition…",token=>CheckFilesAsync(checkTarget,checkGame,checkKey,token),false);
                         break;
                     // Both kinds open the same destination chooser.
                     case "export":

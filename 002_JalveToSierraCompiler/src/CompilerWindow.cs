@@ -191,7 +191,7 @@ internal sealed partial class CompilerWindow : Window
         FrontendUpdate? update = null;
         // The result reaches `update` through the lambda's closure. If no update is found, it
         // stays null and the flow stops at the next check.
-        await Operation("Checking for an application update…", async _ => update = await updater.CheckAsync(preferences.IncludePreviewUpdates), false);
+        await Operation("Checking for an application update…", async token => update = await CheckUpdateAsync(token), false);
         // Stops when there is no update or when the user declines the download.
         if (update is null || !await Confirm("Update available", $"Sierra Game Compiler {update.Version}\n\n{update.Notes}\n\nThe verified update is saved where you choose. This app is not replaced automatically.", "Download update ZIP")) return;
         IStorageFile file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
@@ -205,7 +205,7 @@ internal sealed partial class CompilerWindow : Window
         // path. Both end the flow before any download starts.
         string? path = file?.TryGetLocalPath();
         if (path is null) return;
-        await Operation("Downloading and verifying the update…", async _ => await updater.DownloadAsync(update, path), false);
+        await Operation("Downloading and verifying the update…", token => DownloadUpdateAsync(update, path, token), false);
     }
 
     internal Task ShowProductAboutAsync()

@@ -6,6 +6,49 @@ internal static class MonkeyNativeAtariRoutes
 {
     internal const string Target = "monkey-native-atari";
     internal const string Requirements = "Requires 128KB Atari XL/XE RAM and a 4MB Type 63 cartridge. Supports joystick on port 1 and ST mouse on port 2. Saves use a separate writable ATR disk.";
+
+    /// <summary>
+    /// True when ROOT/targets/monkey-native-atari is a complete, untouched asset-locked package.
+    /// Its runtime-manifest.json must read {"format": "native-monkey-originals-locked-1",
+    /// "target": Target, "requirements": Requirements, "requiresOriginals": true,
+    /// "requiresMpe": false, "files": [{"path", "sha256"}, …]}: every file of the folder but the
+    /// manifest is declared once by its slash-joined relative path, the payload among them, with
+    /// the lowercase SHA-256 of its bytes. Any I/O, JSON or missing-field error gives false.
+    /// </summary>
+    internal static bool IsAvailable(Func<string> engineRoot)
+    {
+        try
+        {
+            var folder = Path.Combine(Path.GetFullPath(engineRoot()), "targets", Target);
+            if ((File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) return false;
+            using var manifest = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(folder, "runtime-manifest.json")));
+            var runtime = manifest.RootElement;
+            if (runtime.GetProperty("format").GetString() != "native-monkey-originals-locked-1" ||
+                runtime.GetProperty("target").GetString() != Target ||
+                runtime.GetProperty("requirements").GetString() != Requirements ||
+                !Yes(runtime, "requiresOriginals") || !No(runtime, "requiresMpe"))
+                return false;
+            var declared = new HashSet<string>(StringComparer.Ordinal) { "runtime-manifest.json" };
+            foreach (var file in runtime.GetProperty("files").EnumerateArray())
+            {
+                var path = file.GetProperty("path").GetString();
+                var sha256 = file.GetProperty("sha256").GetString();
+                // Only plain relative names count, so no declared path can reach outside the
+                // folder, and a path declared twice fails.
+                if (path is null || Path.IsPathRooted(path) || path.Contains('\\') || path.Split('/').Any(part => part is "" or "." or "..") ||
+                    !ValidHash(sha256) || !declared.Add(path) ||
+                    Hash(File.ReadAllBytes(Path.Combine(folder, path))) != sha256)
+                    return false;
+            }
+            return declared.Contains(NativeMonkeyAssetPayload.PayloadFileName) && Walk(folder, "", declared);
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or ArgumentException or
+            InvalidOperationException or KeyNotFoundException or JsonException)
+        {
+            return false;
+        }
+    }
     /// <summary>
     /// Only a literal JSON true counts; a missing key, a string "true" or a 1 all give false.
     /// </summary>

@@ -94,6 +94,7 @@ internal sealed record SgcOffering(
     internal bool F18aEnhanced => CompilerTarget == "adam-f18a";
     internal bool NativeAdamKq1 => Id == "kq1-adam-f18a-128k";
     internal bool NativeMonkeyAtari => Id == "monkey-native-atari";
+    internal bool NativeDungeonMaster => Id == DungeonMasterNativeRoutes.Target;
     /// <summary>
     /// Requires Other and a non-null CompilerTarget before asking the native-route check.
     /// </summary>

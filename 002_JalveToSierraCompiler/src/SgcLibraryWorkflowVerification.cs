@@ -104,7 +104,7 @@ static class SgcLibraryWorkflowVerification
             && SgcLibraryWorkflow.FeaturedChange("2.3.19", sidewinder with { Available = false }) is null
             && SgcLibraryWorkflow.FeaturedChange("2.3.19", sidewinder with { Target = "atari" }) is null,
             "only the available Native C64 Sidewinder card gets the 2.3.16 Featured headline and NEW badge");
-            var kq1c64 = workflow.Offering("c64", "kq1-64"), sq1c64 = workflow.Offering("c64", "sq1-64");
+            SgcOffering kq1c64 = workflow.Offering("c64", "kq1-64"), sq1c64 = workflow.Offering("c64", "sq1-64");
             Check(SgcLibraryWorkflow.FeaturedChange("2.3.16", kq1c64) is { Priority: 1, IsNew: false }
             && SgcLibraryWorkflow.FeaturedChange("2.3.16", sq1c64) is { Priority: 2, IsNew: false }
             && SgcLibraryWorkflow.FeaturedChange("2.3.19", kq1c64) is null

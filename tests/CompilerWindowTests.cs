@@ -1,0 +1,101 @@
+/*
+ * The main window through its real shell and workflow: selections are saved at once per computer,
+ * and Operation runs one job at a time, keeps a failed check as the last report without a dialog,
+ * and saves and presents a preparation's report. SGC_FRONTEND_PROFILE points at a private temp
+ * folder for each test and is restored afterwards.
+ */
+using System.Reflection;
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using JalveTo.DesktopLibrary;
+using JalveTo.SierraCompiler;
+
+namespace JalveTo.Tests;
+
+public sealed class CompilerWindowTests : IDisposable
+{
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    private readonly string? savedProfile = Environment.GetEnvironmentVariable("SGC_FRONTEND_PROFILE");
+    private readonly string folder = Directory.CreateTempSubdirectory("sgc-window-").FullName;
+
+    public CompilerWindowTests() =>
+        Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", Path.Combine(folder, "profile"));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", savedProfile);
+        Directory.Delete(folder, true);
+    }
+
+    private static string EngineRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "JalveTo.slnx"))) directory = directory.Parent!;
+        return Path.Combine(directory.FullName, "stubs", "engine");
+    }
+
+    private static object? Field(CompilerWindow window, string name) =>
+        typeof(CompilerWindow).GetField(name, Private)!.GetValue(window);
+
+    private static LibraryShell Shell(CompilerWindow window) => (LibraryShell)Field(window, "shell")!;
+
+    private static Task Operation(CompilerWindow window, string message, Func<CancellationToken, Task> work, bool preparation) =>
+        (Task)typeof(CompilerWindow).GetMethod("Operation", Private)!.Invoke(window, [message, work, preparation])!;
+
+    private static void Complete(Task task)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!task.IsCompleted && DateTime.UtcNow < deadline) Dispatcher.UIThread.RunJobs();
+        task.GetAwaiter().GetResult();
+    }
+
+    [AvaloniaFact]
+    public void SelectionsAreSavedAtOncePerComputer()
+    {
+        string original = Directory.CreateDirectory(Path.Combine(folder, "kq1-64")).FullName;
+        var passed = new List<string>();
+        typeof(CompilerWindow).GetMethod("VerifyImmediateSelectionPersistence", Private)!.Invoke(null,
+            [folder, EngineRoot(), original, new Action<bool, string>((ok, label) => { Assert.True(ok, label); passed.Add(label); })]);
+        Assert.Equal(7, passed.Count);
+    }
+
+    [AvaloniaFact]
+    public void OperationRunsOneJobAndReportsOnlyPreparations()
+    {
+        var presented = new List<LibraryPreparationReport>();
+        string settings = Path.Combine(folder, "settings.json");
+        var window = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(EngineRoot()), settings, false,
+            report => { presented.Add(report); return Task.CompletedTask; });
+        try
+        {
+            var gate = new TaskCompletionSource();
+            Task first = Operation(window, "First job…", _ => gate.Task, false);
+            bool secondRan = false;
+            Task second = Operation(window, "Second job…", _ => { secondRan = true; return Task.CompletedTask; }, false);
+            Assert.True(second.IsCompleted && !secondRan && Field(window, "active") is not null);
+            gate.SetResult();
+            Complete(first);
+            Assert.Null(Field(window, "active"));
+
+            Complete(Operation(window, "Checking…", _ => throw new InvalidDataException("synthetic check failure"), false));
+            var failedCheck = (LibraryPreparationReport)Field(window, "lastReport")!;
+            Assert.True(failedCheck.Outcome == "failed" && failedCheck.Log.Contains("synthetic check failure"));
+            Assert.True(Shell(window).Snapshot.HasFailureLog && presented.Count == 0);
+            string latest = Path.Combine(folder, "Reports", "latest.json");
+            Assert.False(File.Exists(latest));
+
+            Complete(Operation(window, "Preparing…", _ => throw new SgcPreparationException("Build failed", [], new IOException("disk full")), true));
+            var stopped = Assert.Single(presented);
+            Assert.Equal("failed", stopped.Outcome);
+            Assert.StartsWith("Preparation stopped.", stopped.Summary);
+            Assert.Equal("failed", JsonSerializer.Deserialize<LibraryPreparationReport>(File.ReadAllText(latest))!.Outcome);
+            Assert.Null(Field(window, "active"));
+
+            var reopened = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(EngineRoot()), settings);
+            Assert.Equal(stopped.Summary, Shell(reopened).Snapshot.Report?.Summary);
+            reopened.Close();
+        }
+        finally { window.Close(); }
+    }
+}
