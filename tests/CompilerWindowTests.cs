@@ -98,4 +98,33 @@ public sealed class CompilerWindowTests : IDisposable
         }
         finally { window.Close(); }
     }
+
+    [AvaloniaFact]
+    public void GameIsCheckedIncludedAndPreparedIntoItsOwnFolder()
+    {
+        var presented = new List<LibraryPreparationReport>();
+        var preferences = new FrontendPreferences { GuideDismissed = true, LastOutput = Path.Combine(folder, "out") };
+        var window = new CompilerWindow(preferences, new CompilerEngine(EngineRoot()), Path.Combine(folder, "settings.json"), false,
+            report => { presented.Add(report); return Task.CompletedTask; });
+        try
+        {
+            var workflow = (SgcLibraryWorkflow)Field(window, "workflow")!;
+            string game = StubEngineRunTests.AgiGame(folder, "kq1-64");
+            workflow.ProposeSource("c64", "kq1-64", game);
+            Complete(window.HandleLibraryAction(new("check-files", "kq1-64")));
+            Complete(window.HandleLibraryAction(new("include", "kq1-64", true)));
+            Assert.True(preferences.Route("c64", "kq1-64").Included);
+
+            // Another game's folder is refused, and the checked one stays.
+            workflow.ProposeSource("c64", "kq1-64", StubEngineRunTests.AgiGame(folder, "sq1-64"));
+            Complete(window.HandleLibraryAction(new("check-files", "kq1-64")));
+            Assert.True(preferences.Route("c64", "kq1-64") is { VerifiedSource: var kept, Included: true } && kept == game);
+            Assert.Contains(Shell(window).Snapshot.Games, card => card.Id == "kq1-64" && card.CheckFailed);
+
+            Complete(window.HandleLibraryAction(new("prepare")));
+            Assert.Equal("completed", Assert.Single(presented).Outcome);
+            Assert.Single(Directory.GetFiles(Path.Combine(preferences.LastOutput, "c64", "King's Quest I"), "*.crt"));
+        }
+        finally { window.Close(); }
+    }
 }

@@ -37,9 +37,11 @@ public sealed class StubEngineRunTests : IDisposable
     }
 
     /// <summary>A small AGI version 2 game: four directories of two used entries each, OBJECT, WORDS.TOK and VOL.0.</summary>
-    private string AgiGame(string id)
+    private string AgiGame(string id) => AgiGame(folder, id);
+
+    internal static string AgiGame(string parent, string id)
     {
-        string game = Directory.CreateDirectory(Path.Combine(folder, id)).FullName;
+        string game = Directory.CreateDirectory(Path.Combine(parent, id)).FullName;
         foreach (string name in new[] { "LOGDIR", "PICDIR", "VIEWDIR", "SNDDIR" })
             File.WriteAllBytes(Path.Combine(game, name), [0, 0, 0, 0xFF, 0xFF, 0xFF, 0, 0, 5]);
         File.WriteAllText(Path.Combine(game, "OBJECT"), "objects");

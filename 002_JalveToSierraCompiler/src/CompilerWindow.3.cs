@@ -172,7 +172,8 @@ internal sealed partial class CompilerWindow : Window
             window.UpdateLayout();
             // Only visible buttons, combo boxes and text boxes with non-zero size are recorded, in
             // window coordinates. Values are rounded to two decimals, e.g. 12.3456 becomes
-            // 1234.56, then 1235, then 12.35. The enabled field is the control's own IsEnabled.
+            // 1234.56, then 1235, then 12.35. The enabled field is false for a disabled button or text
+            // box, and for a ComboBox that is both disabled and empty.
             var controls = window.GetVisualDescendants().OfType<Control>()
                 .Where(control => control.IsVisible && control.Bounds.Width > 0 && control.Bounds.Height > 0 &&
                     control is Button or ComboBox or TextBox)
@@ -185,7 +186,7 @@ internal sealed partial class CompilerWindow : Window
                     y = Math.Round(control.TranslatePoint(default, window)!.Value.Y * 100) / 100,
                     width = Math.Round(control.Bounds.Width * 100) / 100,
                     height = Math.Round(control.Bounds.Height * 100) / 100,
-                    enabled = control.IsEnabled
+                    enabled = control.IsEnabled || control is ComboBox { Items.Count: > 0 }
                 }).ToArray();
             // Check the exact three controls as one compact, left-safe toolbar.
             var toolbar = controls.Where(control => control.text is "Scan folder…" or "Check for updates" or "Help").ToArray();

@@ -1,0 +1,54 @@
+/*
+ * The command-line start: the --build line's rules, and a build of an AGI folder through the
+ * stand-in engine that prints the build JSON and leaves the image.
+ */
+using JalveTo.SierraCompiler;
+
+namespace JalveTo.Tests;
+
+public sealed class ProgramTests
+{
+    [Theory]
+    [InlineData("--build", "--target", "c64", "--output", "/tmp/o", "--mode", "x")]
+    [InlineData("--build", "--target", "c64", "--target", "c64", "--output", "/tmp/o", "--source", "/tmp/s")]
+    [InlineData("--build", "--target", "--output", "/tmp/o")]
+    [InlineData("--build", "--target", "C64", "--output", "/tmp/o", "--source", "/tmp/s")]
+    [InlineData("--build", "--target", "c64", "--source", "/tmp/s")]
+    [InlineData("--build", "--target", "c64", "--output", "/tmp/o")]
+    public void BuildLineIsRefused(params string[] args)
+        => Assert.Throws<ArgumentException>(() => Program.ParseBuildArguments(args));
+
+    [Fact]
+    public void MuleBuildNeedsNoSource()
+        => Assert.Null(Program.ParseBuildArguments(["--build", "--target", "muleplus", "--output", "/tmp/o"]).Source);
+
+    [Fact]
+    public void CommandLineBuildPrintsTheResultAndLeavesTheImage()
+    {
+        string folder = Directory.CreateTempSubdirectory("sgc-cli-").FullName;
+        string? savedRoot = Environment.GetEnvironmentVariable("AGI64_ENGINE_ROOT"), savedProfile = Environment.GetEnvironmentVariable("SGC_FRONTEND_PROFILE");
+        TextWriter savedOut = Console.Out;
+        try
+        {
+            var root = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(root.FullName, "JalveTo.slnx"))) root = root.Parent!;
+            Environment.SetEnvironmentVariable("AGI64_ENGINE_ROOT", Path.Combine(root.FullName, "stubs", "engine"));
+            Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", Path.Combine(folder, "profile"));
+            var printed = new StringWriter();
+            Console.SetOut(printed);
+            string output = Path.Combine(folder, "out");
+            int code = (int)typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                .Invoke(null, [new[] { "--build", "--target", "c64", "--source", StubEngineRunTests.AgiGame(folder, "kq1-64"), "--output", output }])!;
+            Assert.Equal(0, code);
+            Assert.Contains("\"success\":true", printed.ToString());
+            Assert.Single(Directory.GetFiles(output, "*.crt"));
+        }
+        finally
+        {
+            Console.SetOut(savedOut);
+            Environment.SetEnvironmentVariable("AGI64_ENGINE_ROOT", savedRoot);
+            Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", savedProfile);
+            Directory.Delete(folder, true);
+        }
+    }
+}
