@@ -258,8 +258,8 @@ internal static partial class NativeMonkeyAssetPayload
         JsonElement root = document.RootElement;
         ExactKeys(root, "format", "gameId", "editionId", "payloadVersion", "sourceFingerprintSha256",
             "keyDerivation", "compression", "salt", "nonce", "uncompressedBytes", "compressedBytes", "outputs");
-        // A missing property or a non-string value throws the library's own exception rather than
-        // InvalidDataException.
+        // ExactKeys has refused a missing property; a non-string value throws the library's own
+        // exception rather than InvalidDataException.
         Require(root.GetProperty("format").GetString() == Format && root.GetProperty("gameId").GetString() == Game &&
             root.GetProperty("editionId").GetString() == Edition && root.GetProperty("payloadVersion").GetString() == Version &&
             root.GetProperty("sourceFingerprintSha256").GetString() == Fingerprint &&
