@@ -40,6 +40,7 @@ internal sealed partial class CompilerWindow : Window
     private SgcPreparationStage? stoppedAt;
     /// <summary>The last file-check message per route key, and whether that check failed.</summary>
     private readonly Dictionary<string, (string? Message, bool Failed)> fileChecks = new();
+    private (string? Root, bool Monkey, bool DungeonMaster)? admitted;
 
     /// <summary>
     /// Builds the window over the preferences and publishes it at once; nothing is checked,
@@ -66,8 +67,7 @@ internal sealed partial class CompilerWindow : Window
             (target, source, token) => Engine().ScanAsync(target, source, token),
             (target, source, output, fingerprint, options, token) => Engine().BuildAsync(target, source, output, fingerprint, options, token),
             SavePreferences,
-            () => EngineRoot() is { } root && MonkeyNativeAtariRoutes.IsAvailable(() => root),
-            () => EngineRoot() is { } root && DungeonMasterNativeRoutes.IsAvailable(() => root));
+            () => Admitted().Monkey, () => Admitted().DungeonMaster);
         storagePicker = new LibraryStoragePicker(this);
         shell = new LibraryShell(this);
         this.presentReport = presentReport ?? (report => shell.CreateReportWindow(report).ShowDialog(this));
@@ -113,6 +113,19 @@ internal sealed partial class CompilerWindow : Window
     {
         try { return (engine ?? new CompilerEngine()).Root; }
         catch (DirectoryNotFoundException) { return null; }
+    }
+
+    /// <summary>
+    /// Which asset-locked editions the engine folder admits, worked out once per folder: every card
+    /// lists the offerings several times, and the engine checks the package again whenever it uses it.
+    /// </summary>
+    private (bool Monkey, bool DungeonMaster) Admitted()
+    {
+        string? root = EngineRoot();
+        if (admitted is not { } known || known.Root != root)
+            admitted = known = (root, root is not null && MonkeyNativeAtariRoutes.IsAvailable(() => root),
+                root is not null && DungeonMasterNativeRoutes.IsAvailable(() => root));
+        return (known.Monkey, known.DungeonMaster);
     }
 
     /// <summary>Shows the active computer's cards, in Featured order, with the job, report and space state.</summary>
