@@ -28,13 +28,6 @@ public sealed class CompilerWindowTests : IDisposable
         Directory.Delete(folder, true);
     }
 
-    private static string EngineRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "JalveTo.slnx"))) directory = directory.Parent!;
-        return Path.Combine(directory.FullName, "stubs", "engine");
-    }
-
     private static object? Field(CompilerWindow window, string name) =>
         typeof(CompilerWindow).GetField(name, Private)!.GetValue(window);
 
@@ -56,7 +49,7 @@ public sealed class CompilerWindowTests : IDisposable
         string original = Directory.CreateDirectory(Path.Combine(folder, "kq1-64")).FullName;
         var passed = new List<string>();
         typeof(CompilerWindow).GetMethod("VerifyImmediateSelectionPersistence", Private)!.Invoke(null,
-            [folder, EngineRoot(), original, new Action<bool, string>((ok, label) => { Assert.True(ok, label); passed.Add(label); })]);
+            [folder, StubEngineRunTests.EngineRoot, original, new Action<bool, string>((ok, label) => { Assert.True(ok, label); passed.Add(label); })]);
         Assert.Equal(7, passed.Count);
     }
 
@@ -65,7 +58,7 @@ public sealed class CompilerWindowTests : IDisposable
     {
         var presented = new List<LibraryPreparationReport>();
         string settings = Path.Combine(folder, "settings.json");
-        var window = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(EngineRoot()), settings, false,
+        var window = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(StubEngineRunTests.EngineRoot), settings, false,
             report => { presented.Add(report); return Task.CompletedTask; });
         try
         {
@@ -92,7 +85,7 @@ public sealed class CompilerWindowTests : IDisposable
             Assert.Equal("failed", JsonSerializer.Deserialize<LibraryPreparationReport>(File.ReadAllText(latest))!.Outcome);
             Assert.Null(Field(window, "active"));
 
-            var reopened = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(EngineRoot()), settings);
+            var reopened = new CompilerWindow(new FrontendPreferences { GuideDismissed = true }, new CompilerEngine(StubEngineRunTests.EngineRoot), settings);
             Assert.Equal(stopped.Summary, Shell(reopened).Snapshot.Report?.Summary);
             reopened.Close();
         }
@@ -104,7 +97,7 @@ public sealed class CompilerWindowTests : IDisposable
     {
         var presented = new List<LibraryPreparationReport>();
         var preferences = new FrontendPreferences { GuideDismissed = true, LastOutput = Path.Combine(folder, "out") };
-        var window = new CompilerWindow(preferences, new CompilerEngine(EngineRoot()), Path.Combine(folder, "settings.json"), false,
+        var window = new CompilerWindow(preferences, new CompilerEngine(StubEngineRunTests.EngineRoot), Path.Combine(folder, "settings.json"), false,
             report => { presented.Add(report); return Task.CompletedTask; });
         try
         {

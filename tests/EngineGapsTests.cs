@@ -63,10 +63,8 @@ public sealed class EngineGapsTests : IDisposable
     [Fact]
     public async Task ZipOriginalsReachTheEngineOnlyForTheirTitles()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "JalveTo.slnx"))) root = root.Parent!;
         var log = new List<string>();
-        var engine = new CompilerEngine(Path.Combine(root.FullName, "stubs", "engine")) { Log = log.Add };
+        var engine = new CompilerEngine(StubEngineRunTests.EngineRoot) { Log = log.Add };
         string? profile = Environment.GetEnvironmentVariable("SGC_FRONTEND_PROFILE");
         Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", Path.Combine(temp, "profile"));
         try

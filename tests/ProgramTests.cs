@@ -30,9 +30,7 @@ public sealed class ProgramTests
         TextWriter savedOut = Console.Out;
         try
         {
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "JalveTo.slnx"))) root = root.Parent!;
-            Environment.SetEnvironmentVariable("AGI64_ENGINE_ROOT", Path.Combine(root.FullName, "stubs", "engine"));
+            Environment.SetEnvironmentVariable("AGI64_ENGINE_ROOT", StubEngineRunTests.EngineRoot);
             Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", Path.Combine(folder, "profile"));
             var printed = new StringWriter();
             Console.SetOut(printed);

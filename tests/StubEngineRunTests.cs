@@ -14,7 +14,8 @@ namespace JalveTo.Tests;
 
 public sealed class StubEngineRunTests : IDisposable
 {
-    private static readonly string EngineRoot = Path.Combine(RepositoryRoot(), "stubs", "engine");
+    /// <summary>The stand-in engine of this checkout, which the other test classes use too.</summary>
+    internal static readonly string EngineRoot = Path.Combine(RepositoryRoot(), "stubs", "engine");
     private readonly string folder = Directory.CreateTempSubdirectory("sgc-stub-engine-").FullName;
     private readonly string? savedProfile = Environment.GetEnvironmentVariable("SGC_FRONTEND_PROFILE");
     private readonly CompilerEngine engine = new(EngineRoot);
