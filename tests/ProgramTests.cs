@@ -1,7 +1,9 @@
 /*
- * The command-line start: the --build line's rules, and a build of an AGI folder through the
- * stand-in engine that prints the build JSON and leaves the image.
+ * The command-line start: the --build line's rules, a build of an AGI folder through the
+ * stand-in engine that prints the build JSON and leaves the image, and the screenshot preview
+ * started as the built app under xvfb-run.
  */
+using System.Diagnostics;
 using JalveTo.SierraCompiler;
 
 namespace JalveTo.Tests;
@@ -46,6 +48,30 @@ public sealed class ProgramTests
             Console.SetOut(savedOut);
             Environment.SetEnvironmentVariable("AGI64_ENGINE_ROOT", savedRoot);
             Environment.SetEnvironmentVariable("SGC_FRONTEND_PROFILE", savedProfile);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Theory]
+    [InlineData("cancelling", 0, "\"passed\": true")]
+    [InlineData("bogus", 1, "Choose a supported preview view.")]
+    public async Task ScreenshotPreviewRendersTheViewOrRefusesIt(string view, int exitCode, string printed)
+    {
+        string folder = Directory.CreateTempSubdirectory("sgc-preview-").FullName;
+        try
+        {
+            var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string argument in new[] { "-a", Path.Combine(AppContext.BaseDirectory, "JalveToSierraCompiler"), "--render-preview", Path.Combine(folder, "shot.png"), "--view", view })
+                start.ArgumentList.Add(argument);
+            using Process process = Process.Start(start)!;
+            Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+            Assert.True(process.WaitForExit(120000));
+            Assert.Equal(exitCode, process.ExitCode);
+            Assert.Contains(printed, exitCode == 0 ? await output : await error);
+            Assert.Equal(exitCode == 0, File.Exists(Path.Combine(folder, "shot.png")));
+        }
+        finally
+        {
             Directory.Delete(folder, true);
         }
     }

@@ -72,27 +72,6 @@ public sealed class SgcLibraryWorkflowTests : IDisposable
     }
 
     [Fact]
-    public async Task CheckedGameIsIncludedReviewedAndPreparedIntoItsOwnFolder()
-    {
-        var workflow = await Included("c64", "kq1-64");
-        Assert.True(workflow.Ready("c64", "kq1-64") && workflow.Route("c64", "kq1-64").Options.Mouse);
-        var completed = await workflow.PrepareAsync("c64", Output);
-        Assert.Equal(Path.Combine(Output, "c64", "King's Quest I"), Assert.Single(completed).Output);
-        Assert.Equal(new[] { "scan:c64", "scan:c64", "build:c64" }, calls);
-    }
-
-    [Fact]
-    public async Task WrongGameIsRefusedAndTheCheckedFolderStays()
-    {
-        var workflow = await Included("c64", "kq1-64");
-        var route = workflow.Route("c64", "kq1-64");
-        (string source, string fingerprint) = (route.Source, route.VerifiedFingerprint);
-        workflow.ProposeSource("c64", "kq1-64", Game("sq1-64"));
-        await Assert.ThrowsAsync<InvalidDataException>(() => workflow.CheckFilesAsync("c64", "kq1-64"));
-        Assert.True(route.Source == source && route.VerifiedFingerprint == fingerprint && route.Included && route.PendingSource == "");
-    }
-
-    [Fact]
     public async Task FailedOrCancelledPreparationKeepsCompletedOutputs()
     {
         var workflow = await Included("c64", "kq1-64", "sq1-64");

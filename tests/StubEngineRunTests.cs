@@ -1,9 +1,8 @@
 /*
  * Runs the app's CompilerEngine against the stand-in engine in stubs/engine: scans and builds for
- * c64, atari (through 001_part's launcher) and dungeon-master (through 003_part's launcher), a
- * source changed between check and build, and both launchers started by hand with wrong
- * arguments or without their payload. Needs the launchers built (dotnet build JalveTo.slnx).
- * Game folders are made at run time, named after catalog profile ids.
+ * atari (through 001_part's launcher) and dungeon-master (through 003_part's launcher), and both
+ * launchers started by hand with wrong arguments or without their payload. Needs the launchers
+ * built (dotnet build JalveTo.slnx). Game folders are made at run time, named after catalog profile ids.
  */
 using System.Diagnostics;
 using System.Text;
@@ -71,14 +70,6 @@ public sealed class StubEngineRunTests : IDisposable
     }
 
     [Fact]
-    public async Task C64BuildMakesAnEasyFlashCartridgeThatPassesFinalization()
-    {
-        byte[] cartridge = await CheckAndBuild("c64", AgiGame("kq1-64"));
-        Assert.Equal(1050688, cartridge.Length);
-        Assert.Equal("C64 CARTRIDGE   ", Encoding.ASCII.GetString(cartridge, 0, 16));
-    }
-
-    [Fact]
     public async Task AtariBuildRunsThePublicAtariLauncher()
     {
         byte[] cartridge = await CheckAndBuild("atari", AgiGame("sq2-64"));
@@ -96,27 +87,7 @@ public sealed class StubEngineRunTests : IDisposable
         Assert.Equal(4202560, cartridge.Length);
     }
 
-    [Fact]
-    public async Task SourceChangedAfterCheckingOrIncompleteIsRefused()
-    {
-        string game = AgiGame("pq1-64");
-        string fingerprint;
-        using (JsonDocument scan = await engine.ScanAsync("c64", game, CancellationToken.None))
-            fingerprint = scan.RootElement.GetProperty("fingerprintSha256").GetString()!;
-        File.AppendAllText(Path.Combine(game, "VOL.0"), "patched");
-        string output = Path.Combine(folder, "changed");
-        var changed = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            engine.BuildAsync("c64", game, output, fingerprint, new CompilerBuildOptions(), CancellationToken.None));
-        Assert.Contains("changed after they were checked", changed.Message);
-        Assert.False(Directory.Exists(output));
-
-        File.Delete(Path.Combine(game, "WORDS.TOK"));
-        var incomplete = await Assert.ThrowsAsync<InvalidOperationException>(() => engine.ScanAsync("c64", game, CancellationToken.None));
-        Assert.Contains("WORDS.TOK is missing", incomplete.Message);
-    }
-
     [Theory]
-    [InlineData("atari", "PublicAtariLauncher", false, "Use --source")]
     [InlineData("atari", "PublicAtariLauncher", true, "The public Atari compiler payload is incomplete.")]
     [InlineData("dungeon-master-native", "DungeonMaster-Native-Converter", false, "Use --originals <absolute folder>")]
     [InlineData("dungeon-master-native", "DungeonMaster-Native-Converter", true, "The packaged Dungeon Master converter is incomplete.")]

@@ -14,7 +14,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         if (args.Length > 0 && args[0] == "--render-preview")
-            return CompilerWindow.RenderPreview(args);
+            try { return CompilerWindow.RenderPreview(args); }
+            catch (ArgumentException error) { Console.Error.WriteLine(error.Message); return 1; }
         if (args.Length > 0 && args[0] == "--build")
             return BuildAsync(args).GetAwaiter().GetResult();
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
