@@ -51,10 +51,7 @@ internal static class LibraryAgiDiskSource
         {
             files = IsZip(path) ? ReadZip(path, cancel) : ReadImages(path, cancel);
         }
-        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
-        {
-            files = null;
-        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException) { }
         return files != null;
     }
 

@@ -121,7 +121,7 @@ internal sealed class SgcLibraryWorkflow
     /// </summary>
     internal void Include(string target, string id, bool on)
     {
-        if (on && (!Offering(target, id).Available || !Ready(target, id)))
+        if (on && !Ready(target, id))
             throw new InvalidOperationException("Check this game's files before including it.");
         Route(target, id).Included = on;
         save();
