@@ -11,7 +11,6 @@ using DiscUtils;
 using DiscUtils.Fat;
 using JalveTo.GameFiles;
 using JalveTo.SierraCompiler;
-using Xunit;
 
 namespace JalveTo.Tests;
 

@@ -3,7 +3,6 @@
  * stand-in engine that prints the build JSON and leaves the image, and the screenshot preview
  * started as the built app under xvfb-run.
  */
-using System.Diagnostics;
 using JalveTo.SierraCompiler;
 
 namespace JalveTo.Tests;
@@ -60,14 +59,10 @@ public sealed class ProgramTests
         string folder = Directory.CreateTempSubdirectory("sgc-preview-").FullName;
         try
         {
-            var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (string argument in new[] { "-a", Path.Combine(AppContext.BaseDirectory, "JalveToSierraCompiler"), "--render-preview", Path.Combine(folder, "shot.png"), "--view", view })
-                start.ArgumentList.Add(argument);
-            using Process process = Process.Start(start)!;
-            Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
-            Assert.True(process.WaitForExit(120000));
-            Assert.Equal(exitCode, process.ExitCode);
-            Assert.Contains(printed, exitCode == 0 ? await output : await error);
+            var (code, output, error) = await StubEngineRunTests.Run("xvfb-run", 120000,
+                "-a", Path.Combine(AppContext.BaseDirectory, "JalveToSierraCompiler"), "--render-preview", Path.Combine(folder, "shot.png"), "--view", view);
+            Assert.Equal(exitCode, code);
+            Assert.Contains(printed, exitCode == 0 ? output : error);
             Assert.Equal(exitCode == 0, File.Exists(Path.Combine(folder, "shot.png")));
         }
         finally

@@ -36,6 +36,18 @@ public sealed class StubEngineRunTests : IDisposable
         return candidate?.FullName ?? throw new DirectoryNotFoundException("JalveTo.slnx not found.");
     }
 
+    /// <summary>Runs a program to its end within timeout milliseconds and returns its exit code and what it printed.</summary>
+    internal static async Task<(int ExitCode, string Output, string Error)> Run(string file, int timeout, params string[] arguments)
+    {
+        var start = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (string argument in arguments)
+            start.ArgumentList.Add(argument);
+        using Process process = Process.Start(start)!;
+        Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+        Assert.True(process.WaitForExit(timeout));
+        return (process.ExitCode, await output, await error);
+    }
+
     /// <summary>A small AGI version 2 game: four directories of two used entries each, OBJECT, WORDS.TOK and VOL.0.</summary>
     private string AgiGame(string id) => AgiGame(folder, id);
 
@@ -102,20 +114,11 @@ public sealed class StubEngineRunTests : IDisposable
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
             directory = copy;
         }
-        var start = new ProcessStartInfo(Path.Combine(directory, name + (OperatingSystem.IsWindows() ? ".exe" : "")))
-        {
-            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
-        };
         // Absolute paths make the arguments right for the converter, so only its payload is missing.
-        foreach (string argument in withoutPayload
-            ? new[] { "--originals", folder, "--output", Path.Combine(folder, "cartridge.crt") }
-            : ["--originals", "relative"])
-            start.ArgumentList.Add(argument);
-        using Process process = Process.Start(start)!;
-        Task<string> error = process.StandardError.ReadToEndAsync();
-        _ = process.StandardOutput.ReadToEndAsync();
-        Assert.True(process.WaitForExit(30000));
-        Assert.Equal(1, process.ExitCode);
-        Assert.Contains(message, await error);
+        var (exitCode, _, error) = await Run(Path.Combine(directory, name + (OperatingSystem.IsWindows() ? ".exe" : "")), 30000, withoutPayload
+            ? ["--originals", folder, "--output", Path.Combine(folder, "cartridge.crt")]
+            : ["--originals", "relative"]);
+        Assert.Equal(1, exitCode);
+        Assert.Contains(message, error);
     }
 }
