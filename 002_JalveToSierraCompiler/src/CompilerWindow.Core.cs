@@ -108,12 +108,15 @@ internal sealed partial class CompilerWindow : Window
         return engine;
     }
 
-    /// <summary>The engine folder in use or that the lookup would choose, without keeping an engine; null when none is found.</summary>
-    private string? EngineRoot()
+    /// <summary>The folder CompilerEngine's own lookup chooses, looked up once; null when none is found.</summary>
+    private readonly Lazy<string?> lookedUpRoot = new(() =>
     {
-        try { return (engine ?? new CompilerEngine()).Root; }
+        try { return new CompilerEngine().Root; }
         catch (DirectoryNotFoundException) { return null; }
-    }
+    });
+
+    /// <summary>The engine folder in use or that the lookup chooses, without keeping an engine; null when none is found.</summary>
+    private string? EngineRoot() => engine?.Root ?? lookedUpRoot.Value;
 
     /// <summary>
     /// Which asset-locked editions the engine folder admits, worked out once per folder: every card
