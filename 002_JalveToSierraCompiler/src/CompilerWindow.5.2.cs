@@ -189,13 +189,12 @@ internal sealed partial class CompilerWindow : Window
                             checkTarget,
                             checkGame,
                             token);
-                        // Only an incomplete check stores its report; a complete one leaves any
-                        // earlier stored result in place.
-                        if (!check.Complete)
-                            preferences.SetCheckResult(
-                                checkTarget,
-                                checkGame,
-                                check.ReportJson);
+                        // Every check stores its report, so a complete one replaces an earlier
+                        // incomplete result.
+                        preferences.SetCheckResult(
+                            checkTarget,
+                            checkGame,
+                            check.ReportJson);
                         Publish();
                         // The full file check view is shown only when the checked target is still
                         // active; otherwise a plain summary or report is shown.
@@ -257,7 +256,7 @@ internal sealed partial class CompilerWindow : Window
                 case "open-report-destination":
                     if (lastReport is not null && Directory.Exists(lastReport.Destination))
                         Process.Start(new ProcessStartInfo(lastReport.Destination)
-                        { UseShellExecute = true });
+                        { UseShellExecute = true })?.Dispose();
                     break;
                 case "prepare":
                     await Operation("Checking your selection before preparation…", async token =>

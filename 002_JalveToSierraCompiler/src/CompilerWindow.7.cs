@@ -145,7 +145,7 @@ namespace JalveTo.SierraCompiler
                         // The folder is opened through the shell only if it still exists.
                         // Otherwise the action does nothing.
                         if(lastReport!=null&&Directory.Exists(lastReport.Destination))
-                            Process.Start(new ProcessStartInfo(lastReport.Destination){UseShellExecute=true});
+                            Process.Start(new ProcessStartInfo(lastReport.Destination){UseShellExecute=true})?.Dispose();
                         break;
                     case "prepare":
                         await Operation("Checking your selection before preparation…",async token=>
