@@ -31,7 +31,7 @@ internal sealed partial class CompilerWindow : Window
             MinHeight = 360,
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
-        var actions = new StackPanel
+        var panel = new StackPanel
         {
             Spacing = 16,
             Children =
@@ -42,7 +42,7 @@ internal sealed partial class CompilerWindow : Window
         // The optional control goes below the text, inside the same scrolling panel.
         if (extra != null)
         {
-            actions.Children.Add(extra);
+            panel.Children.Add(extra);
         }
         var close = new Button { Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
         close.Click += (_, _) => dialog.Close();
@@ -53,7 +53,7 @@ internal sealed partial class CompilerWindow : Window
             RowSpacing = 16,
             Children =
             {
-                new ScrollViewer { Content = actions },
+                new ScrollViewer { Content = panel },
                 close
             }
         };
@@ -75,7 +75,7 @@ internal sealed partial class CompilerWindow : Window
         // throws on overflow instead of wrapping.
         long gameBytes = estimates.Sum(estimate => checked(SgcLibraryEstimates.Allocated(
             estimate.Bytes,
-            4096L) + estimate.Builds * 20971520L +
+            4096L) + estimate.Builds * SgcLibraryEstimates.ReportAllowanceBytes +
             (estimate.Files + estimate.Builds) * 4096));
         // Preview mode uses a fixed 64 GiB.
         var free = previewMode ? 68719476736L : AvailableOutputSpace(preferences.LastOutput);
@@ -90,7 +90,7 @@ internal sealed partial class CompilerWindow : Window
             EstimatedWriteBytes = gameBytes,
             EstimatedReclaimBytes = 0,
             FreeAfterBytes = free == null || unknown ? (long?)null : checked(free.Value - gameBytes),
-            WorkingBytes = checked(estimates.Sum(estimate => estimate.Builds) * 536870912L),
+            WorkingBytes = checked(estimates.Sum(estimate => estimate.Builds) * SgcLibraryEstimates.WorkingAllowancePerBuildBytes),
             HasUnknownSizes = unknown,
             Note = "Approximate game sizes use known output formats. The total includes an allowance for build reports; private working files need separate headroom and can remain after preparation. Existing files are preserved, so no replacement space is credited."
         };
