@@ -353,12 +353,11 @@ internal sealed class CompilerEngine
         catch (OperationCanceledException)
         {
             await process.WaitForExitAsync();
-            Action<string>? cancelReport = log;
-            if (cancelReport != null)
+            if (log != null)
             {
                 string diagnosticOutput = await standardOutput;
                 string diagnosticError = await standardError;
-                cancelReport("Compiler canceled.\nStandard output:\n" + diagnosticOutput + "\nStandard error:\n" + diagnosticError);
+                log("Compiler canceled.\nStandard output:\n" + diagnosticOutput + "\nStandard error:\n" + diagnosticError);
             }
             throw;
         }

@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -28,7 +27,7 @@ public sealed class LibraryStoragePicker
     /// </summary>
     public LibraryStoragePicker(Window root, Action<string>? diagnostics = null) : this(root, diagnostics,
         window => new OwnerState(
-            ((Visual)window).IsVisible && window.PlatformImpl is not null,
+            window.IsVisible && window.PlatformImpl is not null,
             window.IsDialog, window.IsActive, window.OwnedWindows),
         window => new NativeProvider(window.StorageProvider))
     { }
