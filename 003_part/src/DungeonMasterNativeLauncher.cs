@@ -83,32 +83,31 @@ internal static class DungeonMasterNativeLauncher
             }
 
             // Both output streams are redirected and copied through to the console as they arrive.
-            var offer = new ProcessStartInfo(node);
+            var startInfo = new ProcessStartInfo(node);
             // Node's -r loads the loader module before the script runs.
-            offer.Arguments = "-r " + QuoteArgument(loader) + " " + QuoteArgument(script)
+            startInfo.Arguments = "-r " + QuoteArgument(loader) + " " + QuoteArgument(script)
                 + " --originals " + QuoteArgument(args[1]) + " --output " + QuoteArgument(args[3]);
-            offer.WorkingDirectory = launcherDirectory;
+            startInfo.WorkingDirectory = launcherDirectory;
             // Must be false for redirection and for EnvironmentVariables to take effect.
-            offer.UseShellExecute = false;
-            offer.CreateNoWindow = true;
-            offer.RedirectStandardOutput = true;
-            offer.RedirectStandardError = true;
-            ProcessStartInfo request = offer;
+            startInfo.UseShellExecute = false;
+            startInfo.CreateNoWindow = true;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.RedirectStandardError = true;
 
             // Keep inherited Node.js settings from injecting extra modules or search paths.
-            request.EnvironmentVariables.Remove("NODE_OPTIONS");
-            request.EnvironmentVariables.Remove("NODE_PATH");
+            startInfo.EnvironmentVariables.Remove("NODE_OPTIONS");
+            startInfo.EnvironmentVariables.Remove("NODE_PATH");
 
-            using (Process converter = Process.Start(request))
+            using (Process converter = Process.Start(startInfo))
             {
                 // Both copies start before waiting so neither pipe fills and stalls the child.
-                System.Threading.Tasks.Task copyMessage = converter.StandardOutput.BaseStream.CopyToAsync(Console.OpenStandardOutput());
-                System.Threading.Tasks.Task copyLedger = converter.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError());
+                System.Threading.Tasks.Task copyOutput = converter.StandardOutput.BaseStream.CopyToAsync(Console.OpenStandardOutput());
+                System.Threading.Tasks.Task copyError = converter.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError());
 
                 converter.WaitForExit();
                 // WaitForExit can return before the copies finish; this keeps output from being
                 // lost.
-                System.Threading.Tasks.Task.WaitAll(copyMessage, copyLedger);
+                System.Threading.Tasks.Task.WaitAll(copyOutput, copyError);
                 return converter.ExitCode;
             }
         }
