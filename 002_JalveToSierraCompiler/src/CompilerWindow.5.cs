@@ -251,8 +251,8 @@ import fs from 'node:fs';import path from 'node:path';const mode=process.argv[2]
             var reportBugButton = helpWindow.GetLogicalDescendants().OfType<Button>().Single(button =>
                 button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "Report Bug…"));
             // A Tag that is not a string becomes null here, which fails the check below.
-            string? dedicatedSkipTag = reportBugButton.Tag as string;
-            Check(dedicatedSkipTag != null && dedicatedSkipTag == "report-bug",
+            string? reportBugTag = reportBugButton.Tag as string;
+            Check(reportBugTag != null && reportBugTag == "report-bug",
                 "Help exposes Report Bug beside Activity log with its report action");
             // Sends the button's own tag through the help handler, which is the same value a click
             // would carry.
@@ -611,7 +611,7 @@ if(mode==='scan'){
                 "file-check failures remain visible in game details with a real log and no modal interruption");
             // The shared library shell's own checks are run and their result is returned as
             // sharedShell.
-            var libraryFailures = LibraryShellChecks.Run();
+            var sharedShellChecks = LibraryShellChecks.Run();
             // The checks field is the number of labels that passed. The other numeric and boolean
             // fields are fixed values written here, not counted during the run.
             return new
@@ -619,7 +619,7 @@ if(mode==='scan'){
                 manualInteractionsVerified = true,
                 checks = passed.Count,
                 passed,
-                sharedShell = libraryFailures,
+                sharedShell = sharedShellChecks,
                 networkRequests = 0,
                 conversions = 0,
                 syntheticResultOutputs = 4,

@@ -178,7 +178,7 @@ internal sealed partial class CompilerWindow : Window
             FilesReady = files, Included = game.Available && route.Included,
             CanToggleInclude = files, RequiresFiles = !freeEdition, CanLocateFiles = !game.NativeMule,
             EstimatedBytes = estimate.Bytes, EstimatedFileCount = estimate.Files + estimate.Builds,
-            EstimatedSizeNote = estimate.Note, CheckMessage = lastCheck.Item1 ?? "", CheckFailed = lastCheck.Item2, FeaturedPriority = SgcLibraryWorkflow.FeaturedPriority(version, game), IsNew = featuredChange?.IsNew ?? false
+            EstimatedSizeNote = estimate.Note, CheckMessage = lastCheck.Message ?? "", CheckFailed = lastCheck.Failed, FeaturedPriority = SgcLibraryWorkflow.FeaturedPriority(version, game), IsNew = featuredChange?.IsNew ?? false
         };
     }
     /// <summary>

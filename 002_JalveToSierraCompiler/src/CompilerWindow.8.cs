@@ -51,8 +51,7 @@ sealed partial class CompilerWindow : Window
         int width = IntOption(options, "--width", fullHeightWidth ? view == "library-failed" ? 840 : 1_220 : 700, fullHeightWidth ? 840 : 480, 2_560);
         int height = IntOption(options, "--height", 900, 620, 1_800);
 
-        AppBuilder builder = Program.BuildAvaloniaApp();
-        builder.SetupWithoutStarting();
+        Program.BuildAvaloniaApp().SetupWithoutStarting();
         Application.Current!.RequestedThemeVariant = theme == "dark" ? Avalonia.Styling.ThemeVariant.Dark : Avalonia.Styling.ThemeVariant.Light;
         // A GUID-named folder keeps concurrent previews from sharing settings. Its name prefix is
         // checked again before deletion.
@@ -161,8 +160,8 @@ sealed partial class CompilerWindow : Window
             }
             // This first render is thrown away. It drives one full render pass so the jobs and
             // layout that follow see settled bounds before any control is measured.
-            using (RenderTargetBitmap output2x = new(new PixelSize(width, height), new(96, 96)))
-                output2x.Render(window);
+            using (RenderTargetBitmap initial = new(new PixelSize(width, height), new(96, 96)))
+                initial.Render(window);
             // Drain and re-layout again so the control boxes below are read after the render pass.
             Dispatcher.UIThread.RunJobs();
             window.UpdateLayout();
@@ -225,10 +224,10 @@ sealed partial class CompilerWindow : Window
             // The output folder may not exist yet. The image is saved only after every layout
             // check has passed.
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-            using (RenderTargetBitmap output2x = new(new PixelSize(width, height), new(96, 96)))
+            using (RenderTargetBitmap bitmap = new(new PixelSize(width, height), new(96, 96)))
             {
-                output2x.Render(window);
-                output2x.Save(output);
+                bitmap.Render(window);
+                bitmap.Save(output);
             }
             string json = JsonSerializer.Serialize(new
             {

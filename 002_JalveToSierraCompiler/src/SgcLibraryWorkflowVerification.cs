@@ -162,7 +162,7 @@ static class SgcLibraryWorkflowVerification
                     "2.3.18 available update badges and persistent selection rules: " + target);
             }
 
-            Dictionary<string, string[]> expectedNativeMuleUpdates = new()
+            Dictionary<string, string[]> expectedNativeUpdates = new()
             {
                 ["atari"] = ["sq0-64", "sq1-64", "sq2-64"],
                 ["c64"] = ["sidewinder", "sq2-64"]
@@ -170,7 +170,7 @@ static class SgcLibraryWorkflowVerification
             foreach (string target in SgcLibraryWorkflow.Targets)
             {
                 var offerings = updateWorkflow.Offerings(target);
-                string[] expected = expectedNativeMuleUpdates.GetValueOrDefault(target) ?? [];
+                string[] expected = expectedNativeUpdates.GetValueOrDefault(target) ?? [];
                 var ordered = offerings.OrderBy(game => SgcLibraryWorkflow.FeaturedChange("2.3.19", game)?.Priority ?? int.MaxValue)
                     .ThenBy(SgcLibraryWorkflow.FeaturedRank).ToArray();
                 Check(ordered.Take(expected.Length).Select(game => game.Id).SequenceEqual(expected)
