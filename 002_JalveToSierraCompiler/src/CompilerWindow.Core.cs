@@ -162,9 +162,6 @@ internal sealed partial class CompilerWindow : Window
         preferences.Save(preferencesPath ?? FrontendPreferences.DefaultPath);
     }
 
-    /// <summary>Keeps the route change made in a game's settings dialog.</summary>
-    private void PublishOffering() => SavePreferences();
-
     /// <summary>
     /// Runs one job at a time; a second one is refused while a job runs. A preparation always ends
     /// with a saved and presented report. Another job's failure becomes the last report, shown by

@@ -142,7 +142,7 @@ internal sealed partial class CompilerWindow : Window
         if (route.PendingSource.Length > 0)
         {
             Button keep = new() { Content = "Cancel new file choice; keep current originals" };
-            keep.Click += (_, _) => { route.PendingSource = ""; Publish(); PublishOffering(); };
+            keep.Click += (_, _) => { route.PendingSource = ""; Publish(); SavePreferences(); };
             panel.Children.Add(keep);
         }
         // Cancel or closing the window returns here with the route's stored options untouched.
