@@ -1,6 +1,6 @@
 /*
  * Runs the app's CompilerEngine against the stand-in engine in stubs/engine: scans and builds for
- * atari (through 001_part's launcher) and dungeon-master (through 003_part's launcher), and both
+ * atari (through PublicAtariLauncher) and dungeon-master (through DungeonMasterNativeLauncher), and both
  * launchers started by hand with wrong arguments or without their payload. Needs the launchers
  * built (dotnet build JalveTo.slnx). Game folders are made at run time, named after catalog profile ids.
  */

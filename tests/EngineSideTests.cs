@@ -14,10 +14,10 @@ using JalveTo.SierraCompiler;
 
 namespace JalveTo.Tests;
 
-public sealed class EngineGapsTests : IDisposable
+public sealed class EngineSideTests : IDisposable
 {
     private static readonly string[] Game = ["LOGDIR", "PICDIR", "VIEWDIR", "SNDDIR", "OBJECT", "WORDS.TOK", "VOL.0"];
-    private readonly string temp = Directory.CreateTempSubdirectory("engine-gaps-").FullName;
+    private readonly string temp = Directory.CreateTempSubdirectory("engine-side-").FullName;
 
     public void Dispose() => Directory.Delete(temp, true);
 
